@@ -365,7 +365,7 @@ namespace MInfraIS2Mgmt.MIOBDatabase
             {
 
                 sb = new StringBuilder(_DirName);
-                sb.Append("\\");
+                sb.Append(Path.DirectorySeparatorChar);
                 sb.Append(_FileName);
                 sb.Append("_");
                 sb.Append(m_FileNameIndex.ToString());
