@@ -286,9 +286,9 @@ namespace MInfraIS2Mgmt.MIOBDatabase
 
 
         /// <summary>
-        /// Each file loads inside its own try, so a bad file is logged and skipped. A file whose
-        /// object comes back null is left out of the result but still counts toward the file
-        /// number.
+        /// Each file loads inside its own try, so a bad file is logged and skipped. A bad file, or
+        /// one whose object comes back null, is left out of the result but still counts toward the
+        /// file number.
         /// </summary>
         public PersitObject<CMIOB>[] Read_CMIOB2Dict()
         {
@@ -312,6 +312,14 @@ namespace MInfraIS2Mgmt.MIOBDatabase
                     {
                         try
                         {
+                            //Determine FileName Counter
+                            actNumber = GetFileNameIndexFromFile(path);
+                            // With Obj_0.xml, Obj_3.xml and Obj_7.xml this ends at 7, and the step
+                            // after the loop makes the next name use 8; an empty folder leaves
+                            // actNumber at -1 and the counter unchanged.
+                            if (actNumber >= m_FileNameIndex)
+                                m_FileNameIndex = actNumber;
+
                             PersitObject<CMIOB> obj2 = null;
                             if (m_UseCustomXML_Generation_Dir)
                             {
@@ -326,14 +334,6 @@ namespace MInfraIS2Mgmt.MIOBDatabase
                                 obj2._CMIOB_Obj.DBInit();
                                 objList.Add(obj2);
                             }
-
-                            //Determine FileName Counter
-                            actNumber = GetFileNameIndexFromFile(path);
-                            // With Obj_0.xml, Obj_3.xml and Obj_7.xml this ends at 7, and the step
-                            // after the loop makes the next name use 8; an empty folder leaves
-                            // actNumber at -1 and the counter unchanged.
-                            if (actNumber >= m_FileNameIndex)
-                                m_FileNameIndex = actNumber;
                         }
                         catch (Exception exc)
                         {

@@ -57,24 +57,26 @@ namespace MInfraIS2Mgmt.Tests
         }
 
         [Fact]
-        public void ReadFolder_LogsAndSkipsBadFile()
+        public void ReadFolder_LogsAndSkipsBadFileButCountsItsNumber()
         {
             BasePersistent<Device, string> writer = Store(m_Dir);
             Add(writer, "a");
             writer.SaveAllCMIOB_Obj();
             File.WriteAllText(Path.Combine(m_Dir, "Device_9.xml"), "not a device");
+            BasePersistent<Device, string> store = Store(m_Dir);
             StringWriter log = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(log);
             try
             {
-                Assert.Single(Store(m_Dir).Read_CMIOB2Dict());
+                Assert.Single(store.Read_CMIOB2Dict());
             }
             finally
             {
                 Console.SetOut(console);
             }
             Assert.Contains("Device_9.xml", log.ToString());
+            Assert.Equal(FileIn(m_Dir, 10), store.GenerateFileName(null));
         }
 
         [Fact]
