@@ -100,16 +100,16 @@ namespace MInfraIS2Mgmt.MIOBDatabase
         {
             lock (_dict_CMIOB_Obj)
             {
-                foreach (KeyValuePair<KEY, PersitObject<CMIOB>> object2 in _dict_CMIOB_Obj)
+                foreach (KeyValuePair<KEY, PersitObject<CMIOB>> entry in _dict_CMIOB_Obj)
                 {
-                    var perObj = object2.Value;
+                    var perObj = entry.Value;
                     if (perObj._CMIOB_Obj.DeletionPending)
                     {
-                        object2.Value.Delete();
+                        entry.Value.Delete();
                     }
                     else
                     {
-                        object2.Value.Save();
+                        entry.Value.Save();
                     }
                 }
             }
@@ -141,13 +141,13 @@ namespace MInfraIS2Mgmt.MIOBDatabase
         /// </summary>
         public PersitObject<CMIOB> Load_CMIOB_BaseOb(string FName)
         {
-            PersitObject<CMIOB> object21 = new PersitObject<CMIOB>();
-            object21.Init(FName);
+            PersitObject<CMIOB> perObj = new PersitObject<CMIOB>();
+            perObj.Init(FName);
             lock (_dict_CMIOB_Obj)
             {
-                object21._CMIOB_Obj = (CMIOB)object21.ReadCMIOBfromFile(FName);
+                perObj._CMIOB_Obj = (CMIOB)perObj.ReadCMIOBfromFile(FName);
             }
-            return object21;
+            return perObj;
         }
 
         /// <summary>
@@ -320,19 +320,19 @@ namespace MInfraIS2Mgmt.MIOBDatabase
                             if (actNumber >= m_FileNameIndex)
                                 m_FileNameIndex = actNumber;
 
-                            PersitObject<CMIOB> obj2 = null;
+                            PersitObject<CMIOB> perObj = null;
                             if (m_UseCustomXML_Generation_Dir)
                             {
-                                obj2 = Load_CMIOB_BaseOb_from_XML(path);
+                                perObj = Load_CMIOB_BaseOb_from_XML(path);
                             }
                             else
                             {
-                                obj2 = Load_CMIOB_BaseOb(path);
+                                perObj = Load_CMIOB_BaseOb(path);
                             }
-                            if (obj2._CMIOB_Obj != null)
+                            if (perObj._CMIOB_Obj != null)
                             {
-                                obj2._CMIOB_Obj.DBInit();
-                                objList.Add(obj2);
+                                perObj._CMIOB_Obj.DBInit();
+                                objList.Add(perObj);
                             }
                         }
                         catch (Exception exc)
@@ -428,13 +428,13 @@ namespace MInfraIS2Mgmt.MIOBDatabase
         /// </summary>
         public PersitObject<CMIOB> Load_CMIOB_BaseOb_from_XML(string FName)
         {
-            PersitObject<CMIOB> object21 = new PersitObject<CMIOB>();
-            object21.Init(FName);
+            PersitObject<CMIOB> perObj = new PersitObject<CMIOB>();
+            perObj.Init(FName);
             lock (_dict_CMIOB_Obj)
             {
-                object21._CMIOB_Obj = (CMIOB)object21.ReadCMIOBfromXMLFile(FName);
+                perObj._CMIOB_Obj = (CMIOB)perObj.ReadCMIOBfromXMLFile(FName);
             }
-            return object21;
+            return perObj;
         }
 
 
