@@ -105,11 +105,11 @@ namespace MInfraIS2Mgmt.MIOBDatabase
                     var perObj = entry.Value;
                     if (perObj._CMIOB_Obj.DeletionPending)
                     {
-                        entry.Value.Delete();
+                        perObj.Delete();
                     }
                     else
                     {
-                        entry.Value.Save();
+                        perObj.Save();
                     }
                 }
             }
@@ -211,8 +211,7 @@ namespace MInfraIS2Mgmt.MIOBDatabase
         public List<CMIOB> GetOldObjects(TimeSpan ts)
         {
             List<CMIOB> l = new List<CMIOB>();
-            DateTime _now = DateTime.Now;
-            DateTime _LastValidTime = _now.Subtract(ts);
+            DateTime _LastValidTime = DateTime.Now.Subtract(ts);
             lock (_dict_CMIOB_Obj)
             {
                 foreach (PersitObject<CMIOB> i in _dict_CMIOB_Obj.Values)
@@ -232,12 +231,10 @@ namespace MInfraIS2Mgmt.MIOBDatabase
         /// </summary>
         public CMIOB[] GetActualObjects()
         {
-            int count = 0;
             PersitObject<CMIOB>[] perPbj;
             lock (_dict_CMIOB_Obj)
             {
-                count = _dict_CMIOB_Obj.Count;
-                perPbj = new PersitObject<CMIOB>[count];
+                perPbj = new PersitObject<CMIOB>[_dict_CMIOB_Obj.Count];
                 _dict_CMIOB_Obj.Values.CopyTo(perPbj, 0);
             }
 
@@ -341,7 +338,7 @@ namespace MInfraIS2Mgmt.MIOBDatabase
                         }
                     }
                     if (actNumber != -1)
-                        m_FileNameIndex = (short)(m_FileNameIndex + 1);
+                        m_FileNameIndex++;
                 }//Lock
             }
             catch (Exception exc)
